@@ -21,6 +21,12 @@ namespace DordaLio
         public const string PluginId = "renberex.Wayshrine";
         public const string ModName = "Wayshrine";
         public const string version = "1.0.5";
+        public const string RequestWayZDOs_RPC = "WAYSHRINE_RPC_1";
+        public const string ProcessWayZDOs_RPC = "WAYSHRINE_RPC_2";
+        public const string DeleteWayZDOs_RPC = "DordaLio_onReceiveCommand";
+        public const string SkullPrompt = "The shrine map is open: pick a wayshrine";
+        public const string TeleProm = "You can't teleport with what you carry";
+        public const string Bif_1 = "The Bifrost opens";
         private readonly ConfigSync _configSync;
         private Harmony _harmony;
         public static ManualLogSource logger;

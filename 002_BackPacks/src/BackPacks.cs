@@ -1,5 +1,4 @@
 using BepInEx;
-using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
