@@ -27,19 +27,19 @@ public class WayExt
     public static bool isHeimdallMode = false;
     public static bool list_populated = false;
 
-    public static readonly string wayshrine_name;
-    public static readonly string wayshrine_name_ash;
-    public static readonly string wayshrine_name_frost;
-    public static readonly string wayshrine_name_plains;
-    public static readonly string wayshrine_name_skull;
-    public static readonly string wayshrine_name_skull_2;
+    public static readonly string wayshrine_name = "wayshrine";
+    public static readonly string wayshrine_name_ash = "wayshrine_ash";
+    public static readonly string wayshrine_name_frost = "wayshrine_frost";
+    public static readonly string wayshrine_name_plains = "wayshrine_plains";
+    public static readonly string wayshrine_name_skull = "wayshrine_skull";
+    public static readonly string wayshrine_name_skull_2 = "wayshrine_skull_2";
 
-    public static Minimap.PinType way_pin_type;
-    public static Minimap.PinType way_pin_type_ash;
-    public static Minimap.PinType way_pin_type_frost;
-    public static Minimap.PinType way_pin_type_plains;
-    public static Minimap.PinType way_pin_type_skull;
-    public static Minimap.PinType way_pin_type_skull_2;
+    public static Minimap.PinType way_pin_type = (Minimap.PinType)200;
+    public static Minimap.PinType way_pin_type_ash = (Minimap.PinType)201;
+    public static Minimap.PinType way_pin_type_frost = (Minimap.PinType)202;
+    public static Minimap.PinType way_pin_type_plains = (Minimap.PinType)203;
+    public static Minimap.PinType way_pin_type_skull = (Minimap.PinType)204;
+    public static Minimap.PinType way_pin_type_skull_2 = (Minimap.PinType)205;
 
     public static Sprite way_icon;
     public static Sprite way_icon_ash;
@@ -174,6 +174,7 @@ public class WayExt
             ZRoutedRpc.instance.Register<ZPackage>(DordaLioPlugin.DeleteWayZDOs_RPC, new Action<long, ZPackage>(WayExt.DeleteWayZDOs));
             ZRoutedRpc.instance.Register<ZPackage>(DordaLioPlugin.RequestWayZDOs_RPC, new Action<long, ZPackage>(RequestWayZDOs));
             ZRoutedRpc.instance.Register<ZPackage>(DordaLioPlugin.ProcessWayZDOs_RPC, new Action<long, ZPackage>(WayExt.ProcessWayZDOs));
+            ZRoutedRpc.instance.Register<Vector3, int, string, string>("AzuWay", (sender, position, type, name, text) => Chat.instance.RPC_ChatMessage(sender, position, type, name, text));
         }
     }
 
@@ -507,6 +508,7 @@ public class WayExt
     private static void HeimdallMode()
     {
         isHeimdallMode = true;
+        ListCheck();
         var reaper = Minimap.instance.m_selectedIcon0.transform.parent.parent.parent;
         reaper.GetChild(2).gameObject.SetActive(false);
         reaper.GetChild(3).gameObject.SetActive(false);
