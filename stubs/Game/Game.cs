@@ -57,8 +57,7 @@ public class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        Center
     }
 }
 

@@ -10,10 +10,6 @@ public class Minimap : MonoBehaviour
     public enum PinType
     {
         Icon0,
-        Icon1,
-        Icon2,
-        Icon3,
-        Icon4,
         Location
     }
 

@@ -13,14 +13,13 @@ namespace ServerSync
 
     public class ConfigSync
     {
-        public readonly string Name;
         public string DisplayName;
         public string CurrentVersion;
         public string MinimumRequiredVersion;
         public readonly List<OwnConfigEntryBase> Entries = new List<OwnConfigEntryBase>();
         public ConfigEntryBase LockingConfig;
 
-        public ConfigSync(string name) { Name = name; }
+        public ConfigSync(string name) { }
 
         public OwnConfigEntryBase AddConfigEntry<T>(ConfigEntry<T> configEntry)
         {
