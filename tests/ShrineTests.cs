@@ -59,6 +59,11 @@ namespace Tests
             Host.SpawnPlayer("Host");
             Host.SpawnPlayer("Host");
             Assert.Equal(Session.ShrineNames, session.Hammer.m_pieces.Select(piece => piece.name));
+            session.Player.SendMessage("FixedUpdate");
+            var pieces = session.Hammer.m_pieces.Select(piece => piece.GetComponent<Piece>()).ToArray();
+            Assert.All(pieces, piece => Assert.True(piece.m_canBeRemoved));
+            foreach (Piece piece in pieces)
+                piece.m_canBeRemoved = false;
 
             DordaLioPlugin.isAdmin = false;
             DordaLioPlugin.hammerAdded = false;
@@ -162,6 +167,14 @@ namespace Tests
             Assert.Equal(runs ? shrines.Select(zdo => zdo.m_uid) : Array.Empty<ZDOID>(), ZDOMan.instance.m_destroySendList);
             Assert.Equal(runs, !Session.Pins().Any(pin => pin.m_type == WayExt.way_pin_type_plains));
             Assert.Equal(generated + (runs ? 1 : 0), ZoneSystem.instance.m_locationsGenerated);
+        }
+
+        [Fact]
+        public void TheServerRefusesADeleteRequestFromAClient()
+        {
+            ZDOMan.instance.CreateNewZDO("wayshrine", default, Quaternion.identity);
+            WayExt.DeleteWayZDOs(2, new ZPackage());
+            Assert.Empty(ZDOMan.instance.m_destroySendList);
         }
 
         [Fact]

@@ -267,7 +267,7 @@ namespace DordaLio
                 }
 
                 // hammerAdded is shared with Player_FU_Patch, so whichever runs first adds the
-                // pieces and the other skips.
+                // pieces and the other doesn't add them again.
                 if (hammerAdded)
                 {
                     return;
@@ -311,11 +311,11 @@ namespace DordaLio
         public static class Player_FU_Patch
         {
             /// <summary>
-            /// Runs every physics tick until the pieces are added, then returns immediately.
+            /// Runs every physics tick until the pieces are removable and added, then returns immediately.
             /// </summary>
             public static void Postfix(Player __instance)
             {
-                if (!isAdmin || hammerAdded)
+                if (!isAdmin || hammerAdded && wayshrine.GetComponent<Piece>().m_canBeRemoved)
                 {
                     return;
                 }

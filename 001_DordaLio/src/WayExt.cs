@@ -583,6 +583,7 @@ public class WayExt
     
     public static void DeleteWayZDOs(long sender, ZPackage pkg)
     {
+        if (sender != ZRoutedRpc.instance.GetServerPeerID()) return;
         var ZDOs = new List<ZDO>();
         
         ZDOMan.instance.GetAllZDOsWithPrefab(WayExt.wayshrine_name, ZDOs);

@@ -84,7 +84,7 @@ namespace BackPacks
         private void AddMockedItems2()
         {
             // Load asset bundle from assembly
-            var assetStream = typeof(BackPacks).Assembly.GetManifestResourceStream("BackPacks.AssetsEmbedded.capeironbackpack");
+            using var assetStream = typeof(BackPacks).Assembly.GetManifestResourceStream("BackPacks.AssetsEmbedded.capeironbackpack");
             if (assetStream == null)
             {
                 Jotunn.Logger.LogWarning("Requested asset stream could not be found.");
