@@ -530,9 +530,8 @@ public class WayExt
     public static ZDO GetClosestWayshrine()
     {
         ZDO result = null;
-        float num = 999999f;
-        bool flag = WayExt.way_list.Count <= 0;
-        if (flag)
+        float closestDistance = 999999f;
+        if (WayExt.way_list.Count <= 0)
         {
             result = null;
         }
@@ -541,20 +540,16 @@ public class WayExt
             var position = (Vector3)typeof(Minimap).GetMethod("GetMapPoint", 
                                     BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Minimap.instance, new object[] { ZInput.mousePosition });
             float largeZoom = GetMinimapLargeZoom();
-            float num2 = (float) (largeZoom * 2.0 * 128.0 * 2.0);
+            float maxDistance = largeZoom * 2f * 128f * 2f;
             Minimap.PinData pinData = null;
-            using (Dictionary<ZDO, Minimap.PinData>.Enumerator enumerator = WayExt.way_list.GetEnumerator())
+            foreach (var pair in WayExt.way_list)
             {
-                while (enumerator.MoveNext())
+                float distance = Utils.DistanceXZ(position, pair.Value.m_pos);
+                if (distance < maxDistance && (distance < closestDistance || pinData == null))
                 {
-                    var pair = enumerator.Current;
-                    float num3 = Utils.DistanceXZ(position, pair.Value.m_pos);
-                    if ((double) num3 < (double) num2 && ((double) num3 < (double) num || pinData == null))
-                    {
-                        pinData = pair.Value;
-                        result = pair.Key;
-                        num = num3;
-                    }
+                    pinData = pair.Value;
+                    result = pair.Key;
+                    closestDistance = distance;
                 }
             }
         }
