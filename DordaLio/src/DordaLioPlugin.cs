@@ -246,7 +246,7 @@ namespace DordaLio
 
         [HarmonyPatch(typeof(Player))]
         [HarmonyPatch("OnSpawned", MethodType.Normal)]
-        public static class Player_Awake_Patch
+        public static class Player_OnSpawned_Patch
         {
             public static void Postfix(Player __instance)
             {

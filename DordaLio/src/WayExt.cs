@@ -272,25 +272,25 @@ public class WayExt
     }
     
     [HarmonyPatch(typeof(Minimap), "UpdateLocationPins")]
-    private class MapPinsGetDataFromZDO
+    private class LocalizeLocationPinNames
     {
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            MethodInfo addPinFloat = AccessTools.Method(typeof(WayExt), "GetLocalized", 
+            MethodInfo getLocalized = AccessTools.Method(typeof(WayExt), "GetLocalized", 
                 new Type[] { typeof(string)}, null);
             
             var list = new List<CodeInstruction>(instructions);
             for (int i = 0; i < list.Count; i++)
             {
                 if (list[i].opcode != OpCodes.Box) continue;
-                list.Insert(i + 3, new CodeInstruction(OpCodes.Call, addPinFloat));
+                list.Insert(i + 3, new CodeInstruction(OpCodes.Call, getLocalized));
             }
             return list.AsEnumerable();
         }
     }
     
     [HarmonyPatch(typeof(Minimap), "OnMapLeftClick")]
-    private class MarkWayOnJoin
+    private class BifrostHelperLeftClick
     {
         private static bool Prefix(Minimap __instance)
         {
