@@ -252,8 +252,8 @@ namespace DordaLio
             {
                 PieceTable hammer;
                 // Both requests go to the server peer on every spawn, regardless of admin state.
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "WAYSHRINE_RPC_1", new ZPackage());
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "WAYSHRINE_RPC_2", new ZPackage());
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), RequestWayZDOs_RPC, new ZPackage());
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), ProcessWayZDOs_RPC, new ZPackage());
 
                 // Same host check as Update, repeated here because spawn can happen before Update
                 // has set the flag; non-hosts stop here.

@@ -415,7 +415,7 @@ public class WayExt
             SetMapMode(2);
             if (!DordaLioPlugin.disableShout.Value)
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.m_id, "AzuWay", charc.GetHeadPoint(), 2, charc.GetPlayerName(), DordaLioPlugin.customShout.Value.ToString());
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.m_id, "AzuWay", charc.GetHeadPoint(), 2, charc.GetPlayerName(), DordaLioPlugin.customShout.Value);
             }
             charc.Message(MessageHud.MessageType.Center, DordaLioPlugin.SkullPrompt);
         }

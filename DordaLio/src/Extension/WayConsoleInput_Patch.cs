@@ -30,7 +30,7 @@ public static class WayConsoleInput_Patch
                               "portal to your current location and reset its cooldown. This command can be run using \"/prefab_reset\". " +
                               "You will not be able to move a player portal. It will not move over other known portals.");
 
-            ZRoutedRpc.instance.InvokeRoutedRPC("DordaLio_onReceiveCommand", new ZPackage());
+            ZRoutedRpc.instance.InvokeRoutedRPC(DordaLioPlugin.DeleteWayZDOs_RPC, new ZPackage());
             // Regenerates world locations after the notice, on this machine, in addition to
             // sending the request.
             ZoneSystem.instance.GenerateLocations();
