@@ -216,7 +216,7 @@ namespace DordaLio
 
             // Unload(false) releases the bundle but keeps the loaded GameObjects alive, which the
             // static fields still reference.
-            if (!(wayshrinebundle is null))
+            if (wayshrinebundle is not null)
                 wayshrinebundle.Unload(false);
             has_loaded_anything = true;
         }

@@ -390,7 +390,7 @@ public class WayExt
         }
         private static void Postfix(ref bool __result)
         {
-            __result = __result ? true : DordaLioPlugin.teleportable.Value;
+            __result = __result || DordaLioPlugin.teleportable.Value;
         }
     }
     
